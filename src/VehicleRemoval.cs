@@ -214,7 +214,7 @@ namespace VehicleRemoval
                 VehicleRemovalPlugin.Log.LogWarning("Container.DropAllItems не найден — груз мог пропасть");
                 return;
             }
-            int carts = 0, stacks = 0;
+            int containers = 0, stacks = 0;
             foreach (var c in target.GetComponentsInChildren<Container>(true))
             {
                 var inv = c.GetInventory();
@@ -222,10 +222,10 @@ namespace VehicleRemoval
                 int n = inv.NrOfItems();
                 if (n == 0) continue;
                 dropAll.Invoke(c, null);
-                carts++;
+                containers++;
                 stacks += n;
             }
-            if (carts > 0) VehicleRemovalPlugin.Log.LogInfo($"Груз возвращён: контейнеров {carts}, стаков {stacks}");
+            if (containers > 0) VehicleRemovalPlugin.Log.LogInfo($"Груз возвращён: контейнеров {containers}, стаков {stacks}");
         }
 
         // Стоимость Piece из m_resources (только возвращаемые позиции)
